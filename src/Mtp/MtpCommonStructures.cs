@@ -36,11 +36,11 @@ namespace BelsaNex.Mtp
                 int len = 0;
                 if (typeof(T) == typeof(UInt32))
                 {
-                    mList = (T[])PrimitiveTypeAutoCdec.Decode((UInt16)MtpPrimitiveTypes.AUINT32, data, 0, out len);
+                    mList = (T[])PrimitiveTypeAutoCdec.Decode((UInt16)MtpDataType.AUINT32, data, 0, out len);
                 }
                 else if (typeof(T) == typeof(Byte))
                 {
-                    mList = (T[])PrimitiveTypeAutoCdec.Decode((UInt16)MtpPrimitiveTypes.AUINT8, data, 0, out len);
+                    mList = (T[])PrimitiveTypeAutoCdec.Decode((UInt16)MtpDataType.AUINT8, data, 0, out len);
                 }
                 mMemory.Seek(0, System.IO.SeekOrigin.Begin);
             }

@@ -96,15 +96,15 @@ namespace BelsaNex.Mtp
                         ProcessUndefined();
                         switch (mHeader.Type)
                         {
-                            case PrimitiveType.MTP_CONTAINER_TYPE_EVENT:
+                            case (ushort)MtpContatinerType.EVENT:
                                 ProcessEvent();
                                 break;
-                            case PrimitiveType.MTP_CONTAINER_TYPE_RESPONSE:
+                            case (ushort)MtpContatinerType.RESPONSE:
                                 ProcessResponse();
                                 break;
-                            case PrimitiveType.MTP_CONTAINER_TYPE_COMMAND:
+                            case (ushort)MtpContatinerType.COMMAND:
                                 break;
-                            case PrimitiveType.MTP_CONTAINER_TYPE_DATA:
+                            case (ushort)MtpContatinerType.DATA:
                                 ProcessData();
                                 break;
                         }
@@ -206,7 +206,7 @@ namespace BelsaNex.Mtp
             }
             mHeader = MtpCdec.DecodeContainerHeader(mBuf, 0, mPos);
             
-            if (mHeader.Type > PrimitiveType.MTP_CONTAINER_TYPE_EVENT)
+            if (mHeader.Type > (ushort)MtpContatinerType.EVENT)
             {
                 mHeader.Type = 0;
             }

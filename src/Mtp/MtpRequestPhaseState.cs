@@ -60,7 +60,7 @@ namespace BelsaNex.Mtp
             progress.Count = sender.GetLength() ;
             int pos = 0;
             PrimitiveTypeCdec.EncodeUInt32((UInt32)sender.GetLength() + CONTAINER_HEADER_SIZE + DATA_HEADER_SIZE,buf,ref pos);
-            PrimitiveTypeCdec.EncodeUInt16(PrimitiveType.MTP_CONTAINER_TYPE_DATA,buf,ref pos);
+            PrimitiveTypeCdec.EncodeUInt16((ushort)MtpContatinerType.DATA,buf,ref pos);
             PrimitiveTypeCdec.EncodeUInt16(context.Command.Code,buf,ref pos);
             PrimitiveTypeCdec.EncodeUInt32(context.Command.SessionID,buf,ref pos);
             PrimitiveTypeCdec.EncodeUInt32(context.Command.TransactionID,buf,ref pos);
@@ -179,7 +179,7 @@ namespace BelsaNex.Mtp
             byte[] header = new byte[CONTAINER_HEADER_SIZE + DATA_HEADER_SIZE];
             int pos = 0;
             PrimitiveTypeCdec.EncodeUInt32((UInt32)(encrypt.Length + CONTAINER_HEADER_SIZE + DATA_HEADER_SIZE), header, ref pos);
-            PrimitiveTypeCdec.EncodeUInt16(PrimitiveType.MTP_CONTAINER_TYPE_DATA, header, ref pos);
+            PrimitiveTypeCdec.EncodeUInt16((ushort)MtpContatinerType.DATA, header, ref pos);
             PrimitiveTypeCdec.EncodeUInt16(context.Command.Code, header, ref pos);
             PrimitiveTypeCdec.EncodeUInt32(context.Command.SessionID, header, ref pos);
             PrimitiveTypeCdec.EncodeUInt32(context.Command.TransactionID, header, ref pos);

@@ -7,12 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using BelsaNex.Model;
 using BelsaNex.Interface;
-using BelsaNex.View;
-using BelsaNex.Constant;
-using BelsaNex.Common.Constant;
-using BelsaNex.Common.Location;
 
 namespace BelsaNex.Storage
 {
