@@ -91,7 +91,7 @@ namespace BelsaNex.Common
             }
         }
         /// <summary>
-        /// The line is formatted but the lock body is empty, so nothing is written from here.
+        /// Formats the line and hands it to WriteToFile, which opens the log on first use.
         /// </summary>
         private void Print(LogLevel level, string tag, string msg)
         {
@@ -99,10 +99,7 @@ namespace BelsaNex.Common
 
             String timestamp = DateTime.Now.ToString(formatDT);
             string line = String.Format("[{0} {1}] {2} : {3}", timestamp, level, tag, msg);
-            lock (this)
-            {
-            }
-
+            WriteToFile(level, line);
         }
         public void Debug(string tag, string msg)
         {

@@ -27,7 +27,7 @@ namespace BelsaNex.Mtp
         {
             try
             {
-                return AESEncrypt(data, offset, length, mDecryptKey, mDecryptIV);
+                return AESEncrypt(data, offset, length, mEncryptKey, mEncryptIV);
             }
             catch(Exception e)
             {

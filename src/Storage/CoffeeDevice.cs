@@ -669,14 +669,14 @@ namespace BelsaNex.Storage
                 return false;
             }
 
-            bool bRes = false;
+            bool bRes = true;
             try
             {
                 foreach (var file in files)
                 {
                     if (token.IsCancellationRequested)
                     {
-                        return bRes;
+                        return false;
                     }
 
                     // The name comes from the phone, so it is checked before it is joined into a
@@ -730,8 +730,7 @@ namespace BelsaNex.Storage
         }
 
         /// <summary>
-        /// The recursion ignores per-child failures and returns false unless cancelled, so callers
-        /// cannot tell success from partial failure here.
+        /// Returns true when every child was saved, false when one failed; a cancel returns true.
         /// </summary>
         private bool SaveFolder(CoffeeFile folder, string saved, IFileTransfer cb, CancellationToken token)
         {
@@ -740,7 +739,7 @@ namespace BelsaNex.Storage
                 return false;
             }
 
-            bool bRes = false;
+            bool bRes = true;
             try
             {
                 folder.SetSaveParameter(saved);
@@ -757,19 +756,23 @@ namespace BelsaNex.Storage
                     if (!IsInsideFolder(saved, file.BasicProperties.Name))
                     {
                         Logger.Instance.Error("CoffeeStorage:SaveFile", file.Handle + ":" + file.BasicProperties.Name + " invalid name");
+                        bRes = false;
                         continue;
                     }
 
                     if (file.BasicProperties.IsFolder == false)
                     {
-                        SaveSingleFile(file, saved + "\\" + file.BasicProperties.Name, cb, token);
+                        if (!SaveSingleFile(file, saved + "\\" + file.BasicProperties.Name, cb, token))
+                        {
+                            bRes = false;
+                        }
                     }
                     else
                     {
                         var folder2 = FileTool.CreateFolder(saved, file.BasicProperties.Name);
-                        if (folder2 != null)
+                        if (folder2 == null || !SaveFolder(file, folder2.FullName, cb, token))
                         {
-                            SaveFolder(file, folder2.FullName, cb, token);
+                            bRes = false;
                         }
                     }
                 }
@@ -948,7 +951,7 @@ namespace BelsaNex.Storage
 
             try
             {
-                bool bRes = false;
+                bool bRes = true;
 
                 foreach (var file in files)
                 {
@@ -1009,7 +1012,7 @@ namespace BelsaNex.Storage
                 uint storageSent = 0;
                 uint parentSent = 0;
                 uint actionSent = 0;
-                bool bRes = false;
+                bool bRes = true;
                 int errCode = 0;
 
                 if (mDevice.SendObjectPropList(0, 0, 0, properties, token, out sentObjectID, out actionSent, out storageSent, out parentSent, out errCode) == false)
@@ -1192,14 +1195,14 @@ namespace BelsaNex.Storage
                 return false;
             }
 
-            bool bRes = false;
+            bool bRes = true;
             try
             {
                 foreach (var file in files)
                 {
                     if (token.IsCancellationRequested)
                     {
-                        return bRes;
+                        return false;
                     }
 
                     // Bulk deletes pass category 0, while DeleteFile passes the file's own
@@ -1209,6 +1212,7 @@ namespace BelsaNex.Storage
                     {
                         Logger.Instance.Error("CoffeeStorage:DeleteFiles",
                             file.Handle + ":" + file.BasicProperties.Name + " delete failed.");
+                        bRes = false;
                     }
                     else
                     {
@@ -1259,6 +1263,7 @@ namespace BelsaNex.Storage
                 {
                     mFs.Delete(f);
                     DeleteThumb(f);
+                    bRes = true;
                 }
 
                 return bRes;
