@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using BelsaNex.Common;
 
 namespace BelsaNex.Mtp
@@ -330,9 +331,10 @@ namespace BelsaNex.Mtp
         {
             try
             {
-                // Fixed 1024-byte scratch buffer: a list whose encoding exceeds it throws and
-                // returns an empty array.
-                byte[] bs = new byte[1024];
+                // The scratch buffer holds per entry 8 header bytes and a scalar of up to 16 bytes,
+                // or a string's or an array's count, elements and terminator.
+                byte[] bs = new byte[4 + list.Sum(p => 24 + 2 * ((p.PropertyValue as string) ?? "").Length
+                    + 16 * ((p.PropertyValue as Array)?.Length ?? 0))];
                 int off = 0;
                 int len = 0;
                 PrimitiveTypeCdec.EncodeUInt32((uint)list.Count, bs, ref off);

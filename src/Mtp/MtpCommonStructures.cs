@@ -42,7 +42,7 @@ namespace BelsaNex.Mtp
                 {
                     mList = (T[])PrimitiveTypeAutoCdec.Decode((UInt16)MtpDataType.AUINT8, data, 0, out len);
                 }
-                mMemory.Seek(0, System.IO.SeekOrigin.Begin);
+                mMemory.SetLength(0);
             }
         }
         public UInt64 GetDataSize()
@@ -66,8 +66,7 @@ namespace BelsaNex.Mtp
         }
         private System.IO.MemoryStream mMemory;
         /// <summary>
-        /// Decodes once the final chunk arrives. The buffer is rewound, not truncated, so reuse
-        /// with a shorter payload keeps stale bytes at the end.
+        /// Decodes once the final chunk arrives, then empties the buffer for the next payload.
         /// </summary>
         public void OnDataReceived(DataProgress progress)
         {
@@ -79,7 +78,7 @@ namespace BelsaNex.Mtp
             if (progress.Transfered >= progress.Count)
             {
                 mList =MtpCdec.DecodeUInt32Array(mMemory.ToArray());
-                mMemory.Seek(0, System.IO.SeekOrigin.Begin);
+                mMemory.SetLength(0);
             }
         }
         public UInt64 GetDataSize()

@@ -140,6 +140,7 @@ namespace BelsaNex.Mtp
             if (!bConnected)
             {
                 Logger.Instance.Error("MtpCommunication:Request", "communication disconnected");
+                mMonitor.Exit();
                 return new MtpResponse();
             }
             Logger.Instance.Debug("MtpCommunication:Request", "enter: " + o.TransactionID.ToString());

@@ -42,8 +42,8 @@ namespace BelsaNex.Mtp
             }
         }
         /// <summary>
-        /// Buffers chunks until Transfered reaches Count, then decodes the whole buffer. The stream
-        /// is only rewound, so a shorter later transfer would decode trailing old bytes.
+        /// Buffers chunks until Transfered reaches Count, then decodes the whole buffer and empties
+        /// the stream for the next transfer.
         /// </summary>
         public void OnDataReceived(DataProgress progress)
         {
@@ -55,7 +55,7 @@ namespace BelsaNex.Mtp
             if (progress.Transfered >= progress.Count)
             {
                 mPropList = MtpCdec.DecodePropertyList(mMemory.ToArray());
-                mMemory.Seek(0, SeekOrigin.Begin);
+                mMemory.SetLength(0);
             }
         }
 

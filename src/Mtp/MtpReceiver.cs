@@ -316,6 +316,7 @@ namespace BelsaNex.Mtp
                 {
                     Logger.Instance.Error("MtpCommunication:ProcessData", "illegal data,length = "
                     +rest);
+                    ReadBlock(rest);
                     return;
                 }
             }

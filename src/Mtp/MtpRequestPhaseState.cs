@@ -103,6 +103,7 @@ namespace BelsaNex.Mtp
                 sender.OnDataReaded(progress);
                 return SendEndBlock(context);
             }
+            bool bRes = true;
             while ((nRead = sender.Read(buf, 0, nPackageSize)) > 0)
             {
                 if (token.IsCancellationRequested)
@@ -117,6 +118,7 @@ namespace BelsaNex.Mtp
                 progress.Offset = 0;
                 if(!SendDataBlock(context, sender, progress,context.Encrypted))
                 {
+                    bRes = false;
                     break;
                 }
                 if(progress.Transfered >= progress.Count)
@@ -124,7 +126,7 @@ namespace BelsaNex.Mtp
                     break;
                 }
             }
-            return SendEndBlock(context);
+            return SendEndBlock(context) && bRes;
         }
 
         private bool SendDataBlock(MtpTransaction context,

@@ -61,6 +61,8 @@ namespace BelsaNex.Mtp
             rDel.IV = ivArray;
             ICryptoTransform cTransform = rDel.CreateEncryptor();
             byte[] resultArray = cTransform.TransformFinalBlock(encrypt, offset, length);
+            cTransform.Dispose();
+            rDel.Dispose();
             return resultArray;
         }
         public static byte[] AESDecrypt(byte[] decrypt, int offset, int length, byte[] keyArray, byte[] ivArray)
@@ -72,6 +74,8 @@ namespace BelsaNex.Mtp
             rDel.IV = ivArray;
             ICryptoTransform cTransform = rDel.CreateDecryptor();
             byte[] resultArray = cTransform.TransformFinalBlock(decrypt, offset, length);
+            cTransform.Dispose();
+            rDel.Dispose();
             return resultArray;
         }
     } 

@@ -145,7 +145,7 @@ namespace BelsaNex.Mtp
     }
     /// <summary>
     /// Codec for the protocol's primitive types. Scalars are stored big-endian on the wire here:
-    /// the decoders reverse in place and the encoders reverse a copy, on little-endian hosts.
+    /// the decoders and the encoders reverse a copy, on little-endian hosts.
     /// </summary>
     class PrimitiveTypeCdec
     {
@@ -164,11 +164,12 @@ namespace BelsaNex.Mtp
         public static UInt16 DecodeUInt16(byte[] bs, int offset, out int len)
         {
             len = 2;
-            // The reversal is done in place on the caller's buffer, so decoding the same bytes
-            // twice yields a different value the second time.
+            // The reversal is done on a copy, so the caller's buffer is left as it was.
+            byte[] d = new byte[len];
+            Array.Copy(bs, offset, d, 0, len);
             if (BitConverter.IsLittleEndian)
-                Array.Reverse(bs, offset, len);
-            return BitConverter.ToUInt16(bs, offset);
+                Array.Reverse(d);
+            return BitConverter.ToUInt16(d, 0);
         }
         public static void EncodeUInt8(byte x, byte[] bs, ref int offset)
         {
@@ -186,9 +187,11 @@ namespace BelsaNex.Mtp
         public static UInt32 DecodeUInt32(byte[] bs, int offset, out int len)
         {
             len = 4;
+            byte[] d = new byte[len];
+            Array.Copy(bs, offset, d, 0, len);
             if (BitConverter.IsLittleEndian)
-                Array.Reverse(bs, offset, len);
-            return BitConverter.ToUInt32(bs, offset);
+                Array.Reverse(d);
+            return BitConverter.ToUInt32(d, 0);
         }
         public static Int32 DecodeInt32(byte[] bs, int offset, out int len)
         {
@@ -198,9 +201,11 @@ namespace BelsaNex.Mtp
         public static UInt64 DecodeUInt64(byte[] bs, int offset, out int len)
         {
             len = 8;
+            byte[] d = new byte[len];
+            Array.Copy(bs, offset, d, 0, len);
             if (BitConverter.IsLittleEndian)
-                Array.Reverse(bs, offset, len);
-            return BitConverter.ToUInt64(bs, offset);
+                Array.Reverse(d);
+            return BitConverter.ToUInt64(d, 0);
         }
         public static Int64 DecodeInt64(byte[] bs, int offset, out int len)
         {
@@ -210,13 +215,11 @@ namespace BelsaNex.Mtp
         public static BigInteger DecodeUInt128(byte[] bs, int offset, out int len)
         {
             len = 16;
-            // Unlike the smaller widths this reversal is unconditional, and it too modifies the
-            // caller's buffer.
-            Array.Reverse(bs, offset, len);
+            // Unlike the smaller widths this reversal is unconditional; it too works on a copy.
             byte[] d = new byte[len];
-            // The reversed 16 bytes are copied out so the returned value does not share the source
-            // buffer.
+            // The 16 bytes are copied out so the returned value does not share the source buffer.
             Array.Copy(bs, offset, d, 0, len);
+            Array.Reverse(d);
             return new BigInteger(d);
         }
 
@@ -262,7 +265,7 @@ namespace BelsaNex.Mtp
 
         /// <summary>
         /// Writes a length byte holding the UTF-16 unit count plus one for the terminator, then the
-        /// units byte-swapped, then a two-byte zero terminator. "AB" gives 3, then 4 bytes of text,
+        /// units little-endian, then a two-byte zero terminator. "AB" gives 3, then 4 bytes of text,
         /// then 0 0, 7 bytes in all.
         /// </summary>
         public static void EncodeString(string s, byte[] bs, ref int offset)
@@ -278,8 +281,6 @@ namespace BelsaNex.Mtp
             // The count fits in one byte, so strings above 254 UTF-16 units wrap the count.
             bs[offset] = (byte)(d.Length / 2 + 1);
             offset++;
-            for (int i = 0; i < d.Length; i += 2)
-                Array.Reverse(d, i, 2);
             Array.Copy(d, 0, bs, offset, d.Length);
             offset += d.Length;
             bs[offset] = 0;
@@ -287,8 +288,8 @@ namespace BelsaNex.Mtp
             offset += 2;
         }
         /// <summary>
-        /// This overload returns a buffer without swapping each unit, unlike the overload that
-        /// writes into a buffer; the last two bytes stay zero as the terminator.
+        /// This overload returns a new buffer in the same layout; the last two bytes stay zero as
+        /// the terminator.
         /// </summary>
         public static byte[] EncodeString(string s)
         {
@@ -362,8 +363,7 @@ namespace BelsaNex.Mtp
             }
             byte[] r = new byte[cnt];
             Array.Copy(bs, offset, r, 0, (int)cnt);
-            // Only the byte arrays add element bytes to len; the wider decoders reuse len per
-            // element, so afterwards it holds only the last element's size (or 4 when empty).
+            // len grows to the whole field size, here and in the wider decoders.
             len += (int)cnt;
             return r;
         }
@@ -412,6 +412,7 @@ namespace BelsaNex.Mtp
                 r[i] = DecodeUInt16(bs, offset, out len);
                 offset += len;
             }
+            len = 4 + 2 * r.Length;
             return r;
         }
         public static void EncodeAUInt16(UInt16[] v, byte[] bs, ref int offset)
@@ -435,6 +436,7 @@ namespace BelsaNex.Mtp
                 r[i] = DecodeInt16(bs, offset, out len);
                 offset += len;
             }
+            len = 4 + 2 * r.Length;
             return r;
         }
         public static void EncodeAInt16(Int16[] v, byte[] bs, ref int offset)
@@ -456,6 +458,7 @@ namespace BelsaNex.Mtp
                 r[i] = DecodeUInt32(bs, offset, out len);
                 offset += len;
             }
+            len = 4 + 4 * r.Length;
             return r;
         }
         public static void EncodeAUInt32(UInt32[] v, byte[] bs, ref int offset)
@@ -477,6 +480,7 @@ namespace BelsaNex.Mtp
                 r[i] = DecodeInt32(bs, offset, out len);
                 offset += len;
             }
+            len = 4 + 4 * r.Length;
             return r;
         }
         public static void EncodeAInt32(Int32[] v, byte[] bs, ref int offset)
@@ -498,6 +502,7 @@ namespace BelsaNex.Mtp
                 r[i] = DecodeUInt64(bs, offset, out len);
                 offset += len;
             }
+            len = 4 + 8 * r.Length;
             return r;
         }
         public static void EncodeAUInt64(UInt64[] v, byte[] bs, ref int offset)
@@ -519,6 +524,7 @@ namespace BelsaNex.Mtp
                 r[i] = DecodeInt64(bs, offset, out len);
                 offset += len;
             }
+            len = 4 + 8 * r.Length;
             return r;
         }
         public static void EncodeAInt64(Int64[] v, byte[] bs, ref int offset)
@@ -540,6 +546,7 @@ namespace BelsaNex.Mtp
                 r[i] = DecodeUInt128(bs, offset, out len);
                 offset += len;
             }
+            len = 4 + 16 * r.Length;
             return r;
         }
         public static void EncodeAUInt128(BigInteger[] v, byte[] bs, ref int offset)

@@ -9,7 +9,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Text;
 using System.Threading;
 
 namespace Phone
@@ -465,10 +464,8 @@ namespace Phone
                 off += used;
                 if (type == 0xFFFF)
                 {
-                    // The PC's strings carry each UTF-16 unit big-endian.
-                    int units = bs[off];
-                    string s = units == 0 ? "" : Encoding.BigEndianUnicode.GetString(bs, off + 1, 2 * (units - 1));
-                    off += units == 0 ? 1 : 1 + 2 * units;
+                    string s = PrimitiveTypeCdec.DecodeString(bs, off, out used);
+                    off += used;
                     name = code == 0xDC44 ? s : name;
                 }
                 else

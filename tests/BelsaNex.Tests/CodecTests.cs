@@ -50,9 +50,11 @@ namespace BelsaNex.Tests
         public void PropertyListDecodesTheValuesAPhoneSends()
         {
             byte[] name = PrimitiveTypeCdec.EncodeString("a.txt");
-            List<byte> bs = new List<byte> { 0, 0, 0, 3 };
+            List<byte> bs = new List<byte> { 0, 0, 0, 4 };
             bs.AddRange(new byte[] { 0, 0, 0, 1, 0xDC, 0x0B, 0, 6, 0, 0, 0, 42 });
             bs.AddRange(new byte[] { 0, 0, 0, 1, 0xDC, 0x04, 0, 8, 0, 0, 0, 1, 0, 0, 0, 2 });
+            // A 16-bit array ahead of the name: the decoder must step over all of it.
+            bs.AddRange(new byte[] { 0, 0, 0, 1, 0xD0, 0x00, 0x40, 0x04, 0, 0, 0, 2, 0, 7, 0, 8 });
             bs.AddRange(new byte[] { 0, 0, 0, 1, 0xDC, 0x07, 0xFF, 0xFF });
             bs.AddRange(name);
             MtpPropertyList list = new MtpPropertyList();
@@ -62,6 +64,23 @@ namespace BelsaNex.Tests
             Assert.Equal(42u, p.ParentObject);
             Assert.Equal(0x100000002UL, p.ObjectSize);
             Assert.Equal("a.txt", p.Name);
+        }
+
+        [Fact]
+        public void APropertyListThePcEncodesDecodesBackWhateverItsSize()
+        {
+            MtpPropertyList list = new MtpPropertyList();
+            list.AddNameProperty(new string('n', 250) + ".txt");
+            list.AddMimeTypeProperty(new string('m', 250));
+            list.AddFileTypeProperty(MtpFileType.FOLDER);
+            byte[] bs = MtpCdec.EncodePropertyList(list.Properties);
+
+            Assert.True(bs.Length > 1024);
+            List<MtpProperty> d = MtpCdec.DecodePropertyList(bs);
+            Assert.Equal(3, d.Count);
+            Assert.Equal(new string('n', 250) + ".txt", d[0].PropertyValue);
+            Assert.Equal(new string('m', 250), d[1].PropertyValue);
+            Assert.Equal((ushort)0x3001, d[2].PropertyValue);
         }
 
         [Fact]

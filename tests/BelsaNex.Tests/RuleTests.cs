@@ -169,5 +169,33 @@ namespace BelsaNex.Tests
                 Assert.Equal("kept", System.IO.File.ReadAllText(Path.Combine(link.Folder, "Inbox", "kept.txt")));
             }
         }
+
+        /// <summary>
+        /// Lets the command and the first data header out, refuses the payload after it, then lets
+        /// everything out again.
+        /// </summary>
+        class PayloadRefusingLink : IMtpCommunication
+        {
+            public int Sends;
+            public void OnResponseReceived(MtpResponse o) { }
+            public void OnDataReceived(DataProgress progress) { }
+            public void OnEventReceived(MtpEvent o) { }
+            public bool Send(byte[] bs, int offset, int length)
+            {
+                return ++Sends != 3;
+            }
+        }
+
+        [Fact]
+        public void AFileBlockThatFailsToGoOutFailsTheUploadAfterItsEndIsSent()
+        {
+            PayloadRefusingLink link = new PayloadRefusingLink();
+            MtpTransaction transaction = new MtpTransaction(link);
+            MtpOperation o = new MtpOperation();
+            o.Code = (ushort)MtpOperationCode.SENDOBJECT;
+
+            Assert.False(transaction.Request(o, null, new MtpDataReaderWrapper(new byte[10]), CancellationToken.None));
+            Assert.Equal(4, link.Sends);
+        }
     }
 }
