@@ -161,8 +161,7 @@ namespace BelsaNex.Storage
         {
             try
             {
-                // The check is on mFileCache while the path uses mThumbCache.
-                if (mFileCache != null)
+                if (mThumbCache != null)
                 {
                     return mThumbCache.FullName + "\\" + GetName(f);
                 }

@@ -103,9 +103,10 @@ namespace BelsaNex.Storage
 
             mCacheMgr = new CacheManager(mac);
 
+            var token = mOpenCts.Token;
             return Task.Run(() =>
             {
-                return Open(hostname, servicename, sessionid, bEncrypt, mOpenCts.Token);
+                return Open(hostname, servicename, sessionid, bEncrypt, token);
             });
         }
 
@@ -221,9 +222,10 @@ namespace BelsaNex.Storage
             // This replaces mOpenCts, so a later Close cancels the category listing, not the
             // earlier open.
             mOpenCts = new CancellationTokenSource();
+            var token = mOpenCts.Token;
             return Task.Run(() =>
             {
-                return NavigateCategories(OnReceived, mOpenCts.Token);
+                return NavigateCategories(OnReceived, token);
             });
         }
 
@@ -860,6 +862,7 @@ namespace BelsaNex.Storage
 
             if (file.BasicProperties.IsFolder)
             {
+                EndTransaction();
                 return false;
             }
 

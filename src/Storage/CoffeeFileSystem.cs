@@ -41,8 +41,9 @@ namespace BelsaNex.Storage
         {
             // When a handle is already cached, the new object takes over and keeps all parent
             // handles of the old one, so a file reached through several parents stays linked to
-            // each.
-            if (mDict.ContainsKey(f.Handle))
+            // each. Its space is already counted, so it is not counted again.
+            bool bKnown = mDict.ContainsKey(f.Handle);
+            if (bKnown)
             {
                 //合并所有父ID
                 foreach (var parent in mDict[f.Handle].Parents)
@@ -65,7 +66,7 @@ namespace BelsaNex.Storage
                     pf.Add(f);
             }
 
-            if (bChangeSpace)
+            if (bChangeSpace && !bKnown)
             {
                 //仅支持 内存＋SD
                 if (mStorages.Count == 2)

@@ -59,7 +59,7 @@ namespace BelsaNex.Storage
                 // An empty path opens no stream, so OnDataReceived only forwards progress to the
                 // callback and writes nothing to disk.
                 if (!string.IsNullOrEmpty(file)) 
-                    mOutputStream = System.IO.File.OpenWrite(mLocalPath);
+                    mOutputStream = System.IO.File.Create(mLocalPath);
                 else mOutputStream = null;
                 return true;
             }

@@ -129,9 +129,13 @@ namespace BelsaNex.Tests
                 byte[] bytes = Enumerable.Range(0, 200000).Select(i => (byte)i).ToArray();
                 File.WriteAllBytes(Path.Combine(link.Folder, "big.bin"), bytes);
                 Assert.True(link.Open());
-                CoffeeFile big = PhoneLink.Named(link.Browse(link.Root), "big.bin");
+                List<CoffeeFile> root = link.Browse(link.Root);
+                CoffeeFile big = PhoneLink.Named(root, "big.bin");
                 string path = link.Device.GetCachePath(big);
                 Progress progress = new Progress();
+                // A folder is no file to save, and an older, longer copy on disk is replaced.
+                Assert.False(link.Device.SaveFileAsync(PhoneLink.Named(root, "Sub"), path, progress, CancellationToken.None).Result);
+                File.WriteAllBytes(path, new byte[300000]);
 
                 Assert.True(link.Device.SaveFileAsync(big, path, progress, CancellationToken.None).Result);
                 Assert.StartsWith(Path.Combine(link.CacheFolder, "FileCache"), path.Replace('\\', Path.DirectorySeparatorChar));

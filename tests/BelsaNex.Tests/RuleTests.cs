@@ -77,6 +77,9 @@ namespace BelsaNex.Tests
             Assert.Same(doc, docs.Find(40));
             Assert.Equal(1, top.BasicProperties.ChildNum);
             Assert.Equal("900 B", primary.Free);
+            // The same handle added again, as through a second parent, takes no space twice.
+            fs.Add(doc, true);
+            Assert.Equal("900 B", primary.Free);
 
             fs.Delete(doc);
             Assert.Null(fs.Get(40));
