@@ -26,7 +26,21 @@ namespace BelsaNex.Common
     /// </summary>
     public class AsyncOperation<TResult>:IAsyncOperation<TResult>
     {
-        public AsyncOperationCompletedHandler Completed { get; set; }
+        AsyncOperationCompletedHandler mCompleted;
+        int mReported;
+        /// <summary>
+        /// A handler assigned after the task has ended is given the outcome at once.
+        /// </summary>
+        public AsyncOperationCompletedHandler Completed
+        {
+            get { return mCompleted; }
+            set
+            {
+                mCompleted = value;
+                if (mTask != null && mTask.IsCompleted)
+                    OnCompleted();
+            }
+        }
         CancellationTokenSource mCts;
         Task mTask;
         public AsyncOperation(Task t,CancellationTokenSource cts)
@@ -41,8 +55,9 @@ namespace BelsaNex.Common
         {
             try
             {
-                // Completed must be assigned before the task ends, or the outcome is not reported.
-                if (Completed == null)
+                // Without a handler nothing is reported yet; the setter reports once one is assigned.
+                // The outcome is reported once, whichever of the two gets here first.
+                if (Completed == null || Interlocked.Exchange(ref mReported, 1) == 1)
                     return;
                 // Cancellation takes priority, so a faulted task whose source was canceled reports
                 // Canceled.

@@ -5,7 +5,7 @@ namespace BelsaNex.Common
 {
     /// <summary>
     /// Binary gate on a ManualResetEventSlim: Enter waits for the set state and resets it; Exit
-    /// sets it. Wait and reset are two steps, so two threads can both get through.
+    /// sets it. Of threads woken together only the one that takes the gate gets through.
     /// </summary>
     public class SimpleMonitor
     {
@@ -20,8 +20,10 @@ namespace BelsaNex.Common
         {
             try
             {
-                mSignal.Wait();
-                mSignal.Reset();
+                do
+                {
+                    mSignal.Wait();
+                } while (!Take());
             }
             catch (Exception e)
             {
@@ -33,10 +35,12 @@ namespace BelsaNex.Common
             try
             {
                 // A negative ms waits forever; zero only tests the state.
-                if (mSignal.Wait(ms))
+                while (mSignal.Wait(ms))
                 {
-                    mSignal.Reset();
-                    return true;
+                    if (Take())
+                    {
+                        return true;
+                    }
                 }
                 return false;
             }
@@ -50,10 +54,12 @@ namespace BelsaNex.Common
         {
             try
             {
-                if (mSignal.Wait(ms,token))
+                while (mSignal.Wait(ms,token))
                 {
-                    mSignal.Reset();
-                    return true;
+                    if (Take())
+                    {
+                        return true;
+                    }
                 }
                 return false;
             }
@@ -68,8 +74,10 @@ namespace BelsaNex.Common
         {
             try
             {
-                mSignal.Wait(token);
-                mSignal.Reset();
+                do
+                {
+                    mSignal.Wait(token);
+                } while (!Take());
                 return true;
             }
             catch (OperationCanceledException) { return false; }
@@ -77,6 +85,22 @@ namespace BelsaNex.Common
             {
                 Logger.Instance.Error("SimpleMonitor:Enter(ms,token)", e.Message);
                 return false;
+            }
+        }
+        /// <summary>
+        /// Tests and resets the gate in one step, so only one of the threads woken by an Exit
+        /// takes it; the others wait again.
+        /// </summary>
+        private bool Take()
+        {
+            lock (mSignal)
+            {
+                if (!mSignal.IsSet)
+                {
+                    return false;
+                }
+                mSignal.Reset();
+                return true;
             }
         }
         public void Exit()

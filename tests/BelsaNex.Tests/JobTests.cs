@@ -405,6 +405,14 @@ namespace BelsaNex.Tests
             Assert.True(status2.Task.Wait(5000));
             Assert.Equal(AsyncStatus.Canceled, status2.Task.Result);
 
+            // A handler assigned after the task has ended still gets the outcome.
+            AsyncOperation<bool> ended = new AsyncOperation<bool>(Task.FromResult(true), new CancellationTokenSource());
+            Thread.Sleep(200);
+            TaskCompletionSource<AsyncStatus> status3 = new TaskCompletionSource<AsyncStatus>();
+            ended.Completed = s => status3.TrySetResult(s);
+            Assert.True(status3.Task.Wait(5000));
+            Assert.Equal(AsyncStatus.Completed, status3.Task.Result);
+
             CriticalSection section = new CriticalSection();
             Assert.True(section.Enter());
             Assert.False(section.Enter());
@@ -418,6 +426,26 @@ namespace BelsaNex.Tests
             monitor.Exit();
             Assert.True(monitor.Wait(0));
             Assert.True(monitor.Enter(CancellationToken.None));
+
+            // Threads waiting at the gate, closed by the Enter above: each Exit lets one through.
+            for (int round = 0; round < 25; round++)
+            {
+                int entered = 0;
+                Task[] waiters = Enumerable.Range(0, 4).Select(i => Task.Factory.StartNew(() =>
+                {
+                    if (monitor.Enter(5000))
+                        Interlocked.Increment(ref entered);
+                }, TaskCreationOptions.LongRunning)).ToArray();
+                Thread.Sleep(30);
+                for (int passed = 1; passed <= waiters.Length; passed++)
+                {
+                    monitor.Exit();
+                    Assert.True(SpinWait.SpinUntil(() => Volatile.Read(ref entered) >= passed, 5000));
+                    Thread.Sleep(30);
+                    Assert.Equal(passed, entered);
+                }
+                Task.WaitAll(waiters);
+            }
         }
     }
 }
