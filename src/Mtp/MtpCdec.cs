@@ -12,15 +12,13 @@ namespace BelsaNex.Mtp
         {
             try
             {
-                // 12 header bytes (length, type, code, session, transaction) plus room for five
-                // 4-byte parameters gives 32, so the last four bytes stay zero; more than six
-                // parameters would overflow and land in the catch.
-                int length = 12 + 24;
+                // The container header, the code, session and transaction, then five 4-byte
+                // parameters; more parameters would overflow and land in the catch.
+                int length = MtpContainerHeader.PACKET_LEN + MtpHeader.HEADER_LEN + MtpOperation.PAYLOAD_LEN;
                 byte[] bs = new byte[length];
                 int off = 0;
                 PrimitiveTypeCdec.EncodeUInt32((uint)length, bs, ref off);
-                // Container type 1 marks a command frame; events use 4, data 2 and replies 3.
-                PrimitiveTypeCdec.EncodeUInt16(1, bs, ref off);
+                PrimitiveTypeCdec.EncodeUInt16((ushort)MtpContatinerType.COMMAND, bs, ref off);
                 PrimitiveTypeCdec.EncodeUInt16(o.Code, bs, ref off);
                 PrimitiveTypeCdec.EncodeUInt32(o.SessionID, bs, ref off);
                 PrimitiveTypeCdec.EncodeUInt32(o.TransactionID, bs, ref off);
@@ -41,13 +39,13 @@ namespace BelsaNex.Mtp
         {
             try
             {
-                // 12 header bytes plus four parameters of 4 bytes each; a fifth parameter throws
-                // and yields an empty array.
-                int length = 12 + 16;
+                // The headers plus three parameters of 4 bytes each; a fourth parameter throws and
+                // yields an empty array.
+                int length = MtpContainerHeader.PACKET_LEN + MtpHeader.HEADER_LEN + MtpEvent.PAYLOAD_LEN;
                 byte[] bs = new byte[length];
                 int off = 0;
                 PrimitiveTypeCdec.EncodeUInt32((uint)length, bs, ref off);
-                PrimitiveTypeCdec.EncodeUInt16(4, bs, ref off);
+                PrimitiveTypeCdec.EncodeUInt16((ushort)MtpContatinerType.EVENT, bs, ref off);
                 PrimitiveTypeCdec.EncodeUInt16(o.Code, bs, ref off);
                 PrimitiveTypeCdec.EncodeUInt32(o.SessionID, bs, ref off);
                 PrimitiveTypeCdec.EncodeUInt32(o.TransactionID, bs, ref off);
@@ -68,15 +66,15 @@ namespace BelsaNex.Mtp
         {
             try
             {
-                // Only the 12-byte header is built here; the payload of dataLen bytes is sent
-                // after it, so the length field counts both, e.g. 100 data bytes gives 112.
-                byte[] bs = new byte[12 + 4];
+                // Only the 16-byte header is built here; the payload of dataLen bytes is sent
+                // after it, so the length field counts both, e.g. 100 data bytes gives 116.
+                byte[] bs = new byte[MtpContainerHeader.PACKET_LEN + MtpHeader.HEADER_LEN];
                 // A dataLen above int.MaxValue wraps negative in this cast and then wraps back
                 // when written as uint.
                 int length = (int)dataLen + bs.Length;
                 int off = 0;
                 PrimitiveTypeCdec.EncodeUInt32((uint)length, bs, ref off);
-                PrimitiveTypeCdec.EncodeUInt16(2, bs, ref off);
+                PrimitiveTypeCdec.EncodeUInt16((ushort)MtpContatinerType.DATA, bs, ref off);
                 PrimitiveTypeCdec.EncodeUInt16(o.Code, bs, ref off);
                 PrimitiveTypeCdec.EncodeUInt32(o.SessionID, bs, ref off);
                 PrimitiveTypeCdec.EncodeUInt32(o.TransactionID, bs, ref off);
@@ -94,13 +92,12 @@ namespace BelsaNex.Mtp
         {
             try
             {
-                // Fixed 36 bytes, the same frame size as a command: 12 header bytes plus room for
-                // six parameters.
-                int length = 36;
+                // The same frame size as a command: the headers plus five parameters.
+                int length = MtpContainerHeader.PACKET_LEN + MtpHeader.HEADER_LEN + MtpResponse.PAYLOAD_LEN;
                 byte[] bs = new byte[length];
                 int off = 0;
                 PrimitiveTypeCdec.EncodeUInt32((uint)length, bs, ref off);
-                PrimitiveTypeCdec.EncodeUInt16(3, bs, ref off);
+                PrimitiveTypeCdec.EncodeUInt16((ushort)MtpContatinerType.RESPONSE, bs, ref off);
                 PrimitiveTypeCdec.EncodeUInt16(o.Code, bs, ref off);
                 PrimitiveTypeCdec.EncodeUInt32(o.SessionID, bs, ref off);
                 PrimitiveTypeCdec.EncodeUInt32(o.TransactionID, bs, ref off);
@@ -122,7 +119,7 @@ namespace BelsaNex.Mtp
             // Ten bytes is code (2) plus session (4) plus transaction (4); the caller passes the
             // bytes after the 6-byte container header, so the length and type fields are not read
             // here.
-            if (length < 10)
+            if (length < MtpHeader.HEADER_LEN)
             {
                 return new MtpResponse();
             }
@@ -156,7 +153,7 @@ namespace BelsaNex.Mtp
 
         public static MtpOperation DecodeOperation(byte[] bs, int offset, int length)
         {
-            if (length < 10)
+            if (length < MtpHeader.HEADER_LEN)
             {
                 return new MtpOperation();
             }
@@ -189,7 +186,7 @@ namespace BelsaNex.Mtp
 
         public static MtpEvent DecodeEvent(byte[] bs, int offset, int length)
         {
-            if (length < 10)
+            if (length < MtpHeader.HEADER_LEN)
             {
                 return new MtpEvent();
             }
@@ -225,7 +222,7 @@ namespace BelsaNex.Mtp
         /// </summary>
         public static MtpHeader DecodeHeader(byte[] bs, int offset, int length)
         {
-            if (length < 10)
+            if (length < MtpHeader.HEADER_LEN)
             {
                 return new MtpHeader();
             }
@@ -252,7 +249,7 @@ namespace BelsaNex.Mtp
         public static MtpContainerHeader DecodeContainerHeader(byte[] bs, int offset, int length)
         {
             // Six bytes covers the 4-byte length and 2-byte type that start every frame.
-            if (length < 6)
+            if (length < MtpContainerHeader.PACKET_LEN)
             {
                 return new MtpContainerHeader();
             }
@@ -277,7 +274,7 @@ namespace BelsaNex.Mtp
         {
             try
             {
-                byte[] bs = new byte[6];
+                byte[] bs = new byte[MtpContainerHeader.PACKET_LEN];
                 int off = 0;
                 PrimitiveTypeCdec.EncodeUInt32(h.Length, bs, ref off);
                 PrimitiveTypeCdec.EncodeUInt16(h.Type, bs, ref off);

@@ -245,8 +245,8 @@ namespace BelsaNex.Mtp
 
         public void OnEventReceived(MtpEvent o)
         {
-            // Only event code 0x4002 is forwarded, and it needs at least three parameters.
-            if (o.Code == 0x4002 && mFileChangedHandler != null)
+            // Only OBJECTADDED is forwarded, and it needs at least three parameters.
+            if (o.Code == (ushort)MtpEventCode.OBJECTADDED && mFileChangedHandler != null)
             {
                 mFileChangedHandler.OnFileAdded(o.Parameters[0], o.Parameters[1], o.Parameters[2], o.TransactionID);
             }

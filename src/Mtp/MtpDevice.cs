@@ -51,7 +51,7 @@ namespace BelsaNex.Mtp
             try
             {
                 MtpOperation o = new MtpOperation();
-                o.Code = 0x1004;
+                o.Code = (ushort)MtpOperationCode.GETSTORAGEIDS;
                 o.SessionID = mSession.SessionID;
                 if (mCommunication.Request(o, array, null, token).Code == (uint)MtpResponseCode.OK)
                 {
@@ -71,7 +71,7 @@ namespace BelsaNex.Mtp
             try
             {
                 MtpOperation o = new MtpOperation();
-                o.Code = 0x1005;
+                o.Code = (ushort)MtpOperationCode.GETSTORAGEINFO;
                 o.SessionID = mSession.SessionID;
                 o.Parameters[0] = id;
                 MtpDataSetReceiver<MtpStorageInfo> rec = new MtpDataSetReceiver<MtpStorageInfo>();
@@ -99,7 +99,7 @@ namespace BelsaNex.Mtp
             try
             {
                 MtpOperation o = new MtpOperation();
-                o.Code = 0x9805;
+                o.Code = (ushort)MtpOperationCode.GETOBJECTPROPLIST;
                 o.SessionID = mSession.SessionID;
                 o.Parameters[0] = objHandle;
                 o.Parameters[3] = groupCode;
@@ -126,7 +126,7 @@ namespace BelsaNex.Mtp
             try
             {
                 MtpOperation o = new MtpOperation();
-                o.Code = 0x1007;
+                o.Code = (ushort)MtpOperationCode.GETOBJECTHANDLES;
                 o.SessionID = mSession.SessionID;
                 o.Parameters[0] = storageId;
                 o.Parameters[2] = objHandle;
@@ -154,7 +154,7 @@ namespace BelsaNex.Mtp
             try
             {
                 MtpOperation o = new MtpOperation();
-                o.Code = 0x1006;
+                o.Code = (ushort)MtpOperationCode.GETNUMOBJECTS;
                 o.SessionID = mSession.SessionID;
                 o.Parameters[0] = storageId;
                 o.Parameters[2] = objHandle;
@@ -183,7 +183,7 @@ namespace BelsaNex.Mtp
             try
             {
                 MtpOperation o = new MtpOperation();
-                o.Code = 0x100a;
+                o.Code = (ushort)MtpOperationCode.GETTHUMB;
                 o.SessionID = mSession.SessionID;
                 o.Parameters[0] = objHandle;
                 MtpResponse resp = mCommunication.Request(o, array, null, token);
@@ -209,7 +209,7 @@ namespace BelsaNex.Mtp
             try
             {
                 MtpOperation cmd = new MtpOperation();
-                cmd.Code = 0x1009;
+                cmd.Code = (ushort)MtpOperationCode.GETOBJECT;
                 cmd.SessionID = mSession.SessionID;
                 //navigation param
                 cmd.Parameters[0] = objHandle;
@@ -243,7 +243,7 @@ namespace BelsaNex.Mtp
             try
             {
                 MtpOperation o = new MtpOperation();
-                o.Code = 0x9808;
+                o.Code = (ushort)MtpOperationCode.SENDOBJECTPROPLIST;
                 o.SessionID = mSession.SessionID;
                 
                 o.Parameters[0] = storageid;
@@ -284,7 +284,7 @@ namespace BelsaNex.Mtp
             try
             {
                 MtpOperation o = new MtpOperation();
-                o.Code = 0x100d;
+                o.Code = (ushort)MtpOperationCode.SENDOBJECT;
                 o.SessionID = mSession.SessionID;
 
                 // The parent argument is not placed in the operation; the target comes from the
@@ -313,7 +313,7 @@ namespace BelsaNex.Mtp
                 }
                 mSession.SessionID = sessionid;
                 MtpOperation o = new MtpOperation();
-                o.Code = 0x1002;
+                o.Code = (ushort)MtpOperationCode.OPENSESSION;
                 o.Parameters[0] = mSession.SessionID;
                 MtpResponse resp = mCommunication.Request(o, null, null,token);
                 if (resp.Code == (uint)MtpResponseCode.OK)
@@ -343,7 +343,7 @@ namespace BelsaNex.Mtp
             try
             {
                 MtpOperation o = new MtpOperation();
-                o.Code = 0x1003;
+                o.Code = (ushort)MtpOperationCode.CLOSESESSION;
                 o.SessionID = mSession.SessionID;
                 if (mCommunication.Request(o, null, null,token).Code == (uint)MtpResponseCode.OK)
                 {
@@ -372,7 +372,7 @@ namespace BelsaNex.Mtp
             try
             {
                 MtpEvent ev = new MtpEvent();
-                ev.Code = 0x4001;
+                ev.Code = (ushort)MtpEventCode.CANCELTRANSACTION;
                 ev.SessionID = mSession.SessionID;
                 mCommunication.SendEvent(ev);
                 Logger.Instance.Error("MtpDevice:CancelTransaction", "cancel event sended...");
@@ -389,7 +389,7 @@ namespace BelsaNex.Mtp
             try
             {
                 MtpOperation o = new MtpOperation();
-                o.Code = 0x100b;
+                o.Code = (ushort)MtpOperationCode.DELETEOBJECT;
                 o.SessionID = mSession.SessionID;
                 // Parameter 1 carries the category ID returned when the object was created.
                 o.Parameters[0] =handle;

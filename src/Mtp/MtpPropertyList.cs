@@ -68,8 +68,7 @@ namespace BelsaNex.Mtp
         {
             MtpProperty p = new MtpProperty();
             p.ProperyCode = 0xDC44;
-            // Data type 0xFFFF is used for string values; see also the MIME property.
-            p.DataType = 0xFFFF;
+            p.DataType = (UInt16)MtpDataType.STR;
             p.PropertyValue = name;
             mPropList.Add(p);
         }
@@ -77,8 +76,8 @@ namespace BelsaNex.Mtp
         {
             MtpProperty p = new MtpProperty();
             p.ProperyCode = 0xDC02;
-            p.DataType = 4;
-            // The enum value is narrowed to 16 bits to match data type 4.
+            p.DataType = (UInt16)MtpDataType.UINT16;
+            // The enum value is narrowed to 16 bits to match the data type.
             p.PropertyValue = (UInt16)(int)type;
             mPropList.Add(p);
         }
@@ -86,7 +85,7 @@ namespace BelsaNex.Mtp
         {
             MtpProperty p = new MtpProperty();
             p.ProperyCode = 0xE003;
-            p.DataType = 0xFFFF;
+            p.DataType = (UInt16)MtpDataType.STR;
             p.PropertyValue = mime;
             mPropList.Add(p);
         }

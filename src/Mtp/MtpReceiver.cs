@@ -11,9 +11,8 @@ namespace BelsaNex.Mtp
     {
         private MtpContainerHeader mHeader = new MtpContainerHeader();
         public const int BUF_SIZE = 1048576;
-        private const int CONTAINER_HEADER_SIZE = 6;
-        private const int DATA_HEADER_SIZE = 10;
-        private const int OC_GET_OBJECT = 4105;
+        private const int CONTAINER_HEADER_SIZE = MtpContainerHeader.PACKET_LEN;
+        private const int DATA_HEADER_SIZE = MtpHeader.HEADER_LEN;
         private byte[] mBuf = new byte[BUF_SIZE];
         private Stream mInputStream;
         private MtpTransaction mTransaction;
@@ -219,7 +218,7 @@ namespace BelsaNex.Mtp
             int received = 0;
             int rest = (int)mHeader.Length - CONTAINER_HEADER_SIZE;
             mPos = 0;
-            if (rest > 30)
+            if (rest > MtpHeader.HEADER_LEN + MtpResponse.PAYLOAD_LEN)
             {
                 Logger.Instance.Error("MtpCommunication:ProcessResponse", "illegal response header format,length = "
                     + rest);
@@ -243,7 +242,7 @@ namespace BelsaNex.Mtp
             int received = 0;
             int rest = (int)mHeader.Length - CONTAINER_HEADER_SIZE;
             mPos = 0;
-            if (rest > 22)
+            if (rest > MtpHeader.HEADER_LEN + MtpEvent.PAYLOAD_LEN)
             {
                 Logger.Instance.Error("MtpCommunication:ProcessEvent", "illegal event header format,length = "
                     + rest);
@@ -267,7 +266,7 @@ namespace BelsaNex.Mtp
             int received = 0;
             int rest = (int)mHeader.Length - CONTAINER_HEADER_SIZE;
             mPos = 0;
-            if (rest > 30)
+            if (rest > MtpHeader.HEADER_LEN + MtpOperation.PAYLOAD_LEN)
             {
                 Logger.Instance.Error("MtpCommunication:ProcessCommand", "illegal event header format,length = "
                     + rest);
@@ -320,7 +319,7 @@ namespace BelsaNex.Mtp
                     return;
                 }
             }
-            if (mTransaction.Command.Code == OC_GET_OBJECT)
+            if (mTransaction.Command.Code == (ushort)MtpOperationCode.GETOBJECT)
             {
                 if (mEncrypted)
                 {

@@ -5,9 +5,8 @@ namespace BelsaNex.Mtp
 {
     class MtpRequestPhaseState : IMtpPhaseState
     {
-        private const int CONTAINER_HEADER_SIZE = 6;
-        private const int DATA_HEADER_SIZE = 10;
-        private const int OC_SEND_OBJECT = 4109;
+        private const int CONTAINER_HEADER_SIZE = MtpContainerHeader.PACKET_LEN;
+        private const int DATA_HEADER_SIZE = MtpHeader.HEADER_LEN;
 
         public bool Send(MtpTransaction context, MtpOperation o, IDataReader sender,CancellationToken token)
         {
@@ -82,7 +81,7 @@ namespace BelsaNex.Mtp
 
         private bool SendData(MtpTransaction context, IDataReader sender,CancellationToken token)
         {
-            if (context.Command.Code == OC_SEND_OBJECT)
+            if (context.Command.Code == (ushort)MtpOperationCode.SENDOBJECT)
             {
                 return SendFileData(context, sender, token);
             }

@@ -11,7 +11,6 @@ namespace BelsaNex.Mtp
     }
     class MtpTransaction
     {
-        private const int OC_GET_OBJECT = 4105;
         private uint mId;
         private IMtpCommunication mCommunication;
         private IMtpPhaseState[] mStates = new IMtpPhaseState[3];
@@ -217,7 +216,7 @@ namespace BelsaNex.Mtp
         {
             DataProgress progress = new DataProgress();
             progress.Cancled = true;
-            if (Command != null && Command.Code == OC_GET_OBJECT)
+            if (Command != null && Command.Code == (ushort)MtpOperationCode.GETOBJECT)
             {
                 Logger.Instance.Error("MtpTransaction:Clear", Command.TransactionID+" operation canceled");
                 mCurrentState.ReceiveData(this, progress);
