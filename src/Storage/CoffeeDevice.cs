@@ -557,18 +557,18 @@ namespace BelsaNex.Storage
                 }
             }
 
-            // Folders get a thumbnail only in the 0x7FFFFFFF category. In that category a folder
+            // Folders get a thumbnail only in the picture category. In that category a folder
             // always skips the local cache hit and goes to the device.
             if (file.BasicProperties.IsFolder == true &&
-                file.CategoryID != 0x7FFFFFFFu)
+                file.CategoryID != (uint)CoffeeFileCategory.PITCTURE)
             {
                 return null;
             }
-            // Items in categories 0x7FFFFFFE, 0x7FFFFFFC and 0x7FFFFFFB never get a thumbnail,
+            // Items in the audio, document and compressed categories never get a thumbnail,
             // whether from the cache or the device.
-            if (file.CategoryID == 0x7FFFFFFEu
-                || file.CategoryID == 0x7FFFFFFCu
-                || file.CategoryID == 0x7FFFFFFBu)
+            if (file.CategoryID == (uint)CoffeeFileCategory.AUDIO
+                || file.CategoryID == (uint)CoffeeFileCategory.DOCUMENT
+                || file.CategoryID == (uint)CoffeeFileCategory.COMPRESS)
             {
                 return null;
             }
@@ -1175,7 +1175,7 @@ namespace BelsaNex.Storage
             DateTime date = new DateTime();
             // MTP-style "yyyyMMdd HHmmss" text, for example "20240131 235900", becomes "2024/01/31
             // 23:59:00". Any other text is kept as it is.
-            if (DateTime.TryParseExact(basic.DateCreated, "yyyyMMdd HHmmss", CultureInfo.InvariantCulture, DateTimeStyles.None, out date))
+            if (DateTime.TryParseExact(basic.DateCreated, PrimitiveTypeCdec.FORMAT_DATETIME, CultureInfo.InvariantCulture, DateTimeStyles.None, out date))
             {
                 basic.DateCreated = date.ToString("yyyy/MM/dd HH:mm:ss");
             }
@@ -1321,11 +1321,11 @@ namespace BelsaNex.Storage
                     return true;
                 }
 
-                // A new item in the 0x7FFFFFFF category whose parent folder is not yet linked to
+                // A new item in the picture category whose parent folder is not yet linked to
                 // that category hooks the parent under the category node and the category under
                 // the parent. The file is not added to the parent on this path, only registered in
                 // mFs above.
-                if (category == 0x7FFFFFFFu && parentFolder.Parent(category) == false)
+                if (category == (uint)CoffeeFileCategory.PITCTURE && parentFolder.Parent(category) == false)
                 {
                     var cateFolder = mFs.Get(category);
                     cateFolder.Add(parentFolder);

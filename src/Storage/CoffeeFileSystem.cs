@@ -6,14 +6,14 @@ using System.Linq;
 namespace BelsaNex.Storage
 {
     /// <summary>
-    /// MTP interface base: 4294967295
+    /// MTP interface base: UInt32.MaxValue
     /// </summary>
     class CoffeeFileSystem
     {
         /// <summary>
-        /// 4294967295 is UInt32.MaxValue, used as the handle of every storage root.
+        /// The handle of every storage root.
         /// </summary>
-        public const UInt32 ROOT_HANDLE = 4294967295;
+        public const UInt32 ROOT_HANDLE = UInt32.MaxValue;
 
         public CoffeeFile InBox
         {
@@ -132,9 +132,8 @@ namespace BelsaNex.Storage
             int oldNo_Cate = 0;
             if (cf != null)
             {
-                // 2147483647 is Int32.MaxValue, used here as a category handle; a file under
-                // handle 0 is also linked to that category.
-                if (categoryID == 2147483647) // it's max constant
+                // A file under handle 0 is also linked to the picture category.
+                if (categoryID == (UInt32)CoffeeFileCategory.PITCTURE)
                 {
                     if (f.Parent(0))
                     {
@@ -166,7 +165,7 @@ namespace BelsaNex.Storage
 
             // for root's static child
             if (cf != null
-            && categoryID == 2147483647
+            && categoryID == (UInt32)CoffeeFileCategory.PITCTURE
             && f.BasicProperties.IsFolder == false)
             {
                 // Ensures a non-folder file added to this category raises its count exactly once
@@ -306,9 +305,9 @@ namespace BelsaNex.Storage
                         ReduceNumReclusive(fh, f);
 
                         // Others's handle child , 如果为 0，in memory delete
-                        if (fh.CategoryID == 2147483647)
+                        if (fh.CategoryID == (UInt32)CoffeeFileCategory.PITCTURE)
                         {
-                            // A folder under the 2147483647 category that becomes empty is dropped
+                            // A folder under the picture category that becomes empty is dropped
                             // from that category, but the category itself is kept.
                             if (fh.Handle != fh.CategoryID
                                 && fh.BasicProperties.ChildNum == 0)

@@ -515,9 +515,7 @@ namespace BelsaNex.Storage
         {
             get
             {
-                // 15 and 3 are storage type codes from the device's storage info; this code treats
-                // 15 as virtual and 3 as primary.
-                return (mStorageInfo.StorageType == 15);
+                return (mStorageInfo.StorageType == (UInt16)MtpStorageType.VIRTUAL);
             }
         }
 
@@ -544,7 +542,7 @@ namespace BelsaNex.Storage
         {
             get
             {
-                return (mStorageInfo.StorageType == 3);
+                return (mStorageInfo.StorageType == (UInt16)MtpStorageType.PRIMARY_FIXED);
             }
         }
 
