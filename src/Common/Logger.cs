@@ -44,20 +44,20 @@ namespace BelsaNex.Common
             // Log size: 3M
             try
             {
-                String folder = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData,
+                String path = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData,
                System.Environment.SpecialFolderOption.Create);
-                folder += "\\MateTrans\\Log";
-                Directory.CreateDirectory(folder);
-                folder += "\\" + LOG_FILE_NAME;
-                if (File.Exists(folder))
+                path += "\\MateTrans\\Log";
+                Directory.CreateDirectory(path);
+                path += "\\" + LOG_FILE_NAME;
+                if (File.Exists(path))
                 {
-                    FileInfo file = new FileInfo(folder);
+                    FileInfo file = new FileInfo(path);
                     if (file.Length >= FILE_SIZE_LIMIT)
                     {
                         file.Delete();
                     }
                 }
-                mWriter = new System.Diagnostics.TextWriterTraceListener(folder, "MTP_LOG");
+                mWriter = new System.Diagnostics.TextWriterTraceListener(path, "MTP_LOG");
                 Info("Log:Init", "----FileShare Log Start");
             }
             catch (Exception e)

@@ -23,9 +23,9 @@ namespace BelsaNex.Mtp
 
         SimpleMonitor mMonitor = new SimpleMonitor();
         private int TIME_OUT = 10000;
-        public MtpTransaction(IMtpCommunication x)
+        public MtpTransaction(IMtpCommunication communication)
         {
-            mCommunication = x;
+            mCommunication = communication;
             mStates[(int)MtpTransactionPhase.RequestPhase] = new MtpRequestPhaseState();
             mStates[(int)MtpTransactionPhase.DataPhase] = new MtpDataPhaseState();
             mStates[(int)MtpTransactionPhase.ResponsePhase] = new MtpResponsePhaseState();

@@ -67,11 +67,11 @@ namespace BelsaNex.Storage
                 DirectoryInfo dir = new DirectoryInfo(path);
                 // Age is taken from the Cache folder's own last access time, not from the files
                 // inside it, so the whole Cache tree is kept or dropped together.
-                DateTime last_writetime = dir.LastAccessTime;
-                TimeSpan configtime = DateTime.Now - last_writetime; //缓存时间设定为2天
+                DateTime last_accesstime = dir.LastAccessTime;
+                TimeSpan age = DateTime.Now - last_accesstime; //缓存时间设定为2天
                 // Days is the whole-day part of the span, so a folder last accessed 47 hours ago
                 // is kept and one accessed 48 hours ago is removed.
-                if (configtime.Days >= 2)
+                if (age.Days >= 2)
                 {
                     dir.Delete(true);
                 }

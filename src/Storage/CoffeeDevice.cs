@@ -251,13 +251,13 @@ namespace BelsaNex.Storage
 
             try
             {
-                var phyStorage = mFs.GetVirtualStorage();
-                if (phyStorage == null)
+                var virtualStorage = mFs.GetVirtualStorage();
+                if (virtualStorage == null)
                 {
                     return false;
                 }
 
-                var root = phyStorage.Root;
+                var root = virtualStorage.Root;
                 var categories = new MtpUIntArray();
                 uint numObjects = 0;
 
@@ -771,8 +771,8 @@ namespace BelsaNex.Storage
                     }
                     else
                     {
-                        var folder2 = FileTool.CreateFolder(saved, file.BasicProperties.Name);
-                        if (folder2 == null || !SaveFolder(file, folder2.FullName, cb, token))
+                        var subFolder = FileTool.CreateFolder(saved, file.BasicProperties.Name);
+                        if (subFolder == null || !SaveFolder(file, subFolder.FullName, cb, token))
                         {
                             bRes = false;
                         }
@@ -1012,20 +1012,20 @@ namespace BelsaNex.Storage
                 properties.AddFileTypeProperty(MtpFileType.FOLDER);
 
                 uint sentObjectID = 0;
-                uint storageSent = 0;
                 uint parentSent = 0;
-                uint actionSent = 0;
+                uint categorySent = 0;
+                uint storageSent = 0;
                 bool bRes = true;
                 int errCode = 0;
 
-                if (mDevice.SendObjectPropList(0, 0, 0, properties, token, out sentObjectID, out actionSent, out storageSent, out parentSent, out errCode) == false)
+                if (mDevice.SendObjectPropList(0, 0, 0, properties, token, out sentObjectID, out storageSent, out parentSent, out categorySent, out errCode) == false)
                 {
                     return false;
                 }
-                mFs.Get(storageSent);
-                CoffeeFile sentFolder = new CoffeeFile(actionSent, parentSent, storageSent, sentObjectID, item, true);
+                mFs.Get(parentSent);
+                CoffeeFile sentFolder = new CoffeeFile(storageSent, categorySent, parentSent, sentObjectID, item, true);
                 sentFolder.SetSendParameter(null, token);
-                mFs.Add(sentFolder, parentSent);
+                mFs.Add(sentFolder, categorySent);
 
                 foreach (var child in folder.GetFiles())
                 {
@@ -1086,12 +1086,12 @@ namespace BelsaNex.Storage
                 properties.AddMimeTypeProperty(FileTool.GetMimeTypeByName(info.Name));
 
                 uint sentObjectHandle = 0;
+                uint parentHandle = 0;
+                uint categoryID = 0;
                 uint storageID = 0;
-                uint parentObjectHandle = 0;
-                uint actionHandle = 0;
                 // Handles 0 let the device pick the storage and parent. It returns the new
-                // object's handle, action handle, storage and parent through the out parameters.
-                if (mDevice.SendObjectPropList(0, 0, (ulong)info.Length, properties, token, out sentObjectHandle, out actionHandle, out storageID, out parentObjectHandle, out record.ErrrCode) == false)
+                // object's handle, storage, parent and category through the out parameters.
+                if (mDevice.SendObjectPropList(0, 0, (ulong)info.Length, properties, token, out sentObjectHandle, out storageID, out parentHandle, out categoryID, out record.ErrrCode) == false)
                 {
                     record.Cancled = true;
                     cb.OnFileTransfered(new TransferRecord(null, TransferDirect.SEND), record);
@@ -1099,8 +1099,8 @@ namespace BelsaNex.Storage
                     return false;
                 }
 
-                mFs.Get(storageID);
-                CoffeeFile sentFile = new  CoffeeFile(actionHandle, parentObjectHandle, storageID, sentObjectHandle, item, false);
+                mFs.Get(parentHandle);
+                CoffeeFile sentFile = new  CoffeeFile(storageID, categoryID, parentHandle, sentObjectHandle, item, false);
                 if (sentFile.SetSendParameter(cb, token) == false)
                 {
                     record.Cancled = true;
@@ -1111,12 +1111,12 @@ namespace BelsaNex.Storage
 
                 // The item is registered in mFs only after SendObject succeeds, so a failed upload
                 // leaves no entry behind.
-                if (mDevice.SendObject(storageID, sentFile.Reader, token) == false)
+                if (mDevice.SendObject(parentHandle, sentFile.Reader, token) == false)
                 {
                     return false;
                 }
 
-                mFs.Add(sentFile, parentObjectHandle);
+                mFs.Add(sentFile, categoryID);
 
                 // Name, date and thumbnail are reloaded from the device because it may store the
                 // object differently from what was sent.

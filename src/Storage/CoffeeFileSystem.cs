@@ -129,7 +129,7 @@ namespace BelsaNex.Storage
         public void Add(CoffeeFile f, UInt32 categoryID)
         {
             var cf = Get(categoryID);
-            int oldNo_Cate = 0;
+            int oldChildNum = 0;
             if (cf != null)
             {
                 // A file under handle 0 is also linked to the picture category.
@@ -144,7 +144,7 @@ namespace BelsaNex.Storage
                     {
                         // The category's count is noted before the add so it can be raised by one
                         // below if nothing else raised it.
-                        oldNo_Cate = cf.BasicProperties.ChildNum;
+                        oldChildNum = cf.BasicProperties.ChildNum;
                     }
                 }
                 else
@@ -170,10 +170,10 @@ namespace BelsaNex.Storage
             {
                 // Ensures a non-folder file added to this category raises its count exactly once
                 // when no parent walk already did.
-                if (oldNo_Cate == cf.BasicProperties.ChildNum)
+                if (oldChildNum == cf.BasicProperties.ChildNum)
                     cf.BasicProperties.ChildNum++;
 
-                Logger.Instance.Debug("CoffeeFileSystem:Add", oldNo_Cate.ToString() + "--" + cf.BasicProperties.ChildNum.ToString());
+                Logger.Instance.Debug("CoffeeFileSystem:Add", oldChildNum.ToString() + "--" + cf.BasicProperties.ChildNum.ToString());
             }
         }
 
