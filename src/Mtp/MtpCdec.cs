@@ -333,7 +333,6 @@ namespace BelsaNex.Mtp
                 byte[] bs = new byte[4 + list.Sum(p => 24 + 2 * ((p.PropertyValue as string) ?? "").Length
                     + 16 * ((p.PropertyValue as Array)?.Length ?? 0))];
                 int off = 0;
-                int len = 0;
                 PrimitiveTypeCdec.EncodeUInt32((uint)list.Count, bs, ref off);
                 for (int i = 0; i < list.Count; i++)
                 {
@@ -347,10 +346,8 @@ namespace BelsaNex.Mtp
                 }
                 // Only the bytes actually written are copied out, so the result length matches the
                 // encoding.
-                len = off;
-                off = 0;
-                byte[] data = new byte[len];
-                System.Array.Copy(bs, 0, data, 0, len);
+                byte[] data = new byte[off];
+                System.Array.Copy(bs, 0, data, 0, off);
                 return data;
             }
             catch (Exception err)
@@ -364,11 +361,10 @@ namespace BelsaNex.Mtp
         {
             try
             {
-                int off = 0;
                 int used = 0;
                 // The array form starts with its own element count, so the whole buffer from
                 // offset 0 is one list.
-                return PrimitiveTypeCdec.DecodeAUInt32(bs, off, out used);
+                return PrimitiveTypeCdec.DecodeAUInt32(bs, 0, out used);
             }
             catch (Exception err)
             {

@@ -64,7 +64,6 @@ namespace BelsaNex.Mtp
                 IPAddress localip = IPAddress.Any;
                 if (!GetLocalInterface(dst, out localip))
                 {
-                    IPEndPoint end = new IPEndPoint(IPAddress.Any, 0);
                     mSocket = new TcpClient(AddressFamily.InterNetwork);
                     Logger.Instance.Info("MtpChannel:InitSocket", "no local interface.");
                 }

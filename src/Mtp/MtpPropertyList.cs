@@ -78,7 +78,7 @@ namespace BelsaNex.Mtp
             p.ProperyCode = 0xDC02;
             p.DataType = (UInt16)MtpDataType.UINT16;
             // The enum value is narrowed to 16 bits to match the data type.
-            p.PropertyValue = (UInt16)(int)type;
+            p.PropertyValue = (UInt16)type;
             mPropList.Add(p);
         }
         public void AddMimeTypeProperty(string mime)

@@ -473,7 +473,6 @@ namespace BelsaNex.Mtp
                 return;
             }
             int expectRead = 0;
-            int total = 0;
             expectRead = rest > BUF_SIZE ? BUF_SIZE : rest;
             while ((received = Read(mBuf, 0, expectRead)) > 0)
             {
@@ -489,7 +488,6 @@ namespace BelsaNex.Mtp
                 
                 rest -= received;
                 expectRead = rest > BUF_SIZE ? BUF_SIZE : rest;
-                total += received;
                 mTransaction.ReceiveData(header, progress);
                 if (rest <= 0)
                 {

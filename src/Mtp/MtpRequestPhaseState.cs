@@ -54,9 +54,6 @@ namespace BelsaNex.Mtp
             byte[] buf = new byte[nPackageSize];
             int nRead = 0;
 
-            DataProgress progress = new DataProgress();
-            progress.Transfered = 0;
-            progress.Count = sender.GetLength() ;
             int pos = 0;
             PrimitiveTypeCdec.EncodeUInt32((UInt32)sender.GetLength() + CONTAINER_HEADER_SIZE + DATA_HEADER_SIZE,buf,ref pos);
             PrimitiveTypeCdec.EncodeUInt16((ushort)MtpContatinerType.DATA,buf,ref pos);
@@ -69,8 +66,6 @@ namespace BelsaNex.Mtp
             }
             while((nRead = sender.Read(buf,0,nPackageSize))>0)
             {
-                progress.Length = nRead;
-                progress.Transfered += (ulong)progress.Length;
                 if (!context.Communication.Send(buf, 0, nRead))
                 {
                     return false;
@@ -172,8 +167,6 @@ namespace BelsaNex.Mtp
         {
             byte[] buf = new byte[sender.GetLength() ];
             int nRead = 0;
-            DataProgress progress = new DataProgress();
-            progress.Transfered = 0;
             nRead = sender.Read(buf, 0, buf.Length);
             byte[] encrypt = MtpSecurity.Encrypt(buf, 0, nRead);
             
@@ -188,9 +181,6 @@ namespace BelsaNex.Mtp
             {
                 return false;
             }
-            progress.Length = encrypt.Length;
-            progress.Transfered = (UInt64)encrypt.Length;
-            progress.Count = (UInt64)encrypt.Length;
             if (!context.Communication.Send(encrypt, 0,encrypt.Length))
                 {
                     return false;

@@ -56,7 +56,7 @@ namespace BelsaNex.Mtp
             {
                 s = string.Format("MtpHeader: length={0}, Type={1}", this.Length, this.Type);
             }
-            Logger.Instance.Debug("MtpHeader:Print", s); ;
+            Logger.Instance.Debug("MtpHeader:Print", s);
         }
     }
     /// <summary>
@@ -111,7 +111,7 @@ namespace BelsaNex.Mtp
                 s = string.Format("MtpDataHeader: Code={0}, SessionID={1}, TransactionID={2} \n",
                             this.Code, this.SessionID, this.TransactionID);
             }
-            Logger.Instance.Debug("MtpDataHeader:Print", s); ;
+            Logger.Instance.Debug("MtpDataHeader:Print", s);
         }
     }
 
@@ -140,7 +140,7 @@ namespace BelsaNex.Mtp
             {
                 s += string.Format("Parameters[{0}]: {1} \n", i, this.Parameters[i]);
             }
-            Logger.Instance.Debug("MtpResponse:Print", s); ;
+            Logger.Instance.Debug("MtpResponse:Print", s);
         }
     }
     class MtpEvent : MtpHeader
@@ -169,7 +169,7 @@ namespace BelsaNex.Mtp
             {
                 s += string.Format("Parameters[{0}]: {1} \n", i, this.Parameters[i]);
             }
-            Logger.Instance.Debug("MtpEvent:Print", s); ;
+            Logger.Instance.Debug("MtpEvent:Print", s);
         }
     }
     class MtpOperation : MtpHeader
@@ -195,7 +195,7 @@ namespace BelsaNex.Mtp
             {
                 s += string.Format("Parameters[{0}]: {1} \n", i, this.Parameters[i]);
             }
-            Logger.Instance.Debug("MtpOperation:Print", s); ;
+            Logger.Instance.Debug("MtpOperation:Print", s);
         }
     }
     #endregion

@@ -225,7 +225,7 @@ namespace BelsaNex.Mtp
 
         public static void EncodeUInt16(UInt16 x, byte[] bs, ref int offset)
         {
-            byte[] d = BitConverter.GetBytes((UInt16)x);
+            byte[] d = BitConverter.GetBytes(x);
             if (BitConverter.IsLittleEndian)
                 Array.Reverse(d);
             Array.Copy(d, 0, bs, offset, d.Length);
@@ -233,7 +233,7 @@ namespace BelsaNex.Mtp
         }
         public static void EncodeUInt32(UInt32 x, byte[] bs, ref int offset)
         {
-            byte[] d = BitConverter.GetBytes((UInt32)x);
+            byte[] d = BitConverter.GetBytes(x);
             if (BitConverter.IsLittleEndian)
                 Array.Reverse(d);
             Array.Copy(d, 0, bs, offset, d.Length);

@@ -95,7 +95,7 @@ namespace BelsaNex.Storage
                 {
                     // Spaces, slashes and colons are stripped so the creation date can sit in a
                     // file name; "2020/01/02 03:04" becomes "2020010203" + "04".
-                    string date = f.BasicProperties.DateCreated.Replace(" ", ""); ;
+                    string date = f.BasicProperties.DateCreated.Replace(" ", "");
                     date = date.Replace("/", "");
                     date = date.Replace(":", "");
                     name += "_" + date;
@@ -118,7 +118,7 @@ namespace BelsaNex.Storage
                 string name = f.Handle.ToString();
                 if (!String.IsNullOrEmpty(f.BasicProperties.DateCreated))
                 {
-                    string date = f.BasicProperties.DateCreated.Replace(" ", ""); ;
+                    string date = f.BasicProperties.DateCreated.Replace(" ", "");
                     date = date.Replace("/", "");
                     date = date.Replace(":", "");
                     name += "_" + date;

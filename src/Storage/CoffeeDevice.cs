@@ -297,7 +297,7 @@ namespace BelsaNex.Storage
                         if (mDevice.GetObjectPropertyList(cat, 1, propList, token))
                         {
                             var props = GetBasicProperties(propList);
-                            CoffeeFile inboxCategory = new CoffeeFile(null, props.StorageID, (uint)cat, props);
+                            CoffeeFile inboxCategory = new CoffeeFile(null, props.StorageID, cat, props);
                             mFs.Add(inboxCategory, false);
                             mFs.InBox = inboxCategory;
                         }
@@ -412,7 +412,7 @@ namespace BelsaNex.Storage
                     else
                     {
                         folderProps = new MtpPropertyList();
-                        if (mDevice.GetObjectPropertyList((uint)folder.Handle, 1, folderProps, token))
+                        if (mDevice.GetObjectPropertyList(folder.Handle, 1, folderProps, token))
                         {
                             var basic = GetBasicProperties(folderProps);
                             folder.BasicProperties.ChildNum = basic.ChildNum;
@@ -1022,7 +1022,6 @@ namespace BelsaNex.Storage
                 {
                     return false;
                 }
-                mFs.Get(parentSent);
                 CoffeeFile sentFolder = new CoffeeFile(storageSent, categorySent, parentSent, sentObjectID, item, true);
                 sentFolder.SetSendParameter(null, token);
                 mFs.Add(sentFolder, categorySent);
@@ -1099,7 +1098,6 @@ namespace BelsaNex.Storage
                     return false;
                 }
 
-                mFs.Get(parentHandle);
                 CoffeeFile sentFile = new  CoffeeFile(storageID, categoryID, parentHandle, sentObjectHandle, item, false);
                 if (sentFile.SetSendParameter(cb, token) == false)
                 {

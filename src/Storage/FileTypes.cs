@@ -331,8 +331,7 @@ namespace BelsaNex.Storage
             if (array == null)
                 return;
 
-            UInt32[] all = array;
-            foreach (UInt32 h in all)
+            foreach (UInt32 h in array)
                 Add(h);
         }
 
