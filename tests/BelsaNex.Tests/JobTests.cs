@@ -21,7 +21,7 @@ namespace BelsaNex.Tests
     public class JobTests
     {
         [Fact]
-        public void Job01_OpenListsTheStorages()
+        public void OpenListsTheStorages()
         {
             using (PhoneLink link = new PhoneLink())
             {
@@ -31,7 +31,7 @@ namespace BelsaNex.Tests
         }
 
         [Fact]
-        public void Job01_OpenAnswersFalseForAPortThatRefusesOrIsNoNumber()
+        public void OpenAnswersFalseForAPortThatRefusesOrIsNoNumber()
         {
             TcpListener free = new TcpListener(IPAddress.Loopback, 0);
             free.Start();
@@ -43,7 +43,7 @@ namespace BelsaNex.Tests
         }
 
         [Fact]
-        public void Job02_TheStorageIsThePhoneMemoryWithItsFigures()
+        public void TheStorageIsThePhoneMemoryWithItsFigures()
         {
             using (PhoneLink link = new PhoneLink())
             {
@@ -61,7 +61,7 @@ namespace BelsaNex.Tests
         }
 
         [Fact]
-        public void Job03_CategoriesCountTheirFilesThenNullAndTheInboxIsSet()
+        public void CategoriesCountTheirFilesThenNullAndTheInboxIsSet()
         {
             using (PhoneLink link = new PhoneLink())
             {
@@ -81,7 +81,7 @@ namespace BelsaNex.Tests
         }
 
         [Fact]
-        public void Job04_BrowseGivesTheChildrenAndCachesThumbnails()
+        public void BrowseGivesTheChildrenAndCachesThumbnails()
         {
             using (PhoneLink link = new PhoneLink())
             {
@@ -108,7 +108,7 @@ namespace BelsaNex.Tests
         }
 
         [Fact]
-        public void Job04_AFileGivenAsFolderAnswersFalse()
+        public void AFileGivenAsFolderAnswersFalse()
         {
             using (PhoneLink link = new PhoneLink())
             {
@@ -122,7 +122,7 @@ namespace BelsaNex.Tests
         }
 
         [Fact]
-        public void Job05_DownloadWritesTheBytesAndReportsProgress()
+        public void DownloadWritesTheBytesAndReportsProgress()
         {
             using (PhoneLink link = new PhoneLink())
             {
@@ -146,7 +146,7 @@ namespace BelsaNex.Tests
         }
 
         [Fact]
-        public void Job06_DownloadASelectionWithAFolderTree()
+        public void DownloadASelectionWithAFolderTree()
         {
             using (PhoneLink link = new PhoneLink())
             {
@@ -162,7 +162,7 @@ namespace BelsaNex.Tests
         }
 
         [Fact]
-        public void Job06_ANameThatWouldLeaveTheFolderIsSkipped()
+        public void ANameThatWouldLeaveTheFolderIsSkipped()
         {
             using (PhoneLink link = new PhoneLink())
             {
@@ -180,7 +180,7 @@ namespace BelsaNex.Tests
         }
 
         [Fact]
-        public void Job07_UploadStoresFilesAndFoldersAndLowersFreeSpace()
+        public void UploadStoresFilesAndFoldersAndLowersFreeSpace()
         {
             using (PhoneLink link = new PhoneLink())
             {
@@ -215,7 +215,7 @@ namespace BelsaNex.Tests
         }
 
         [Fact]
-        public void Job08_DeleteRemovesFromThePhoneTheCacheAndTheThumbnail()
+        public void DeleteRemovesFromThePhoneTheCacheAndTheThumbnail()
         {
             using (PhoneLink link = new PhoneLink())
             {
@@ -242,7 +242,7 @@ namespace BelsaNex.Tests
         }
 
         [Fact]
-        public void Job09_CancelStopsADownloadAndRemovesThePartialFile()
+        public void CancelStopsADownloadAndRemovesThePartialFile()
         {
             using (PhoneLink link = new PhoneLink())
             {
@@ -289,7 +289,7 @@ namespace BelsaNex.Tests
         }
 
         [Fact]
-        public void Job10_AFileThatAppearsOnThePhoneIsReported()
+        public void AFileThatAppearsOnThePhoneIsReported()
         {
             using (PhoneLink link = new PhoneLink())
             {
@@ -312,7 +312,7 @@ namespace BelsaNex.Tests
         }
 
         [Fact]
-        public void Job11_ALostLinkIsReportedAndCloseAllowsANewOpen()
+        public void ALostLinkIsReportedAndCloseAllowsANewOpen()
         {
             using (PhoneLink link = new PhoneLink())
             {
@@ -336,7 +336,7 @@ namespace BelsaNex.Tests
         }
 
         [Fact]
-        public void Job12_AnEncryptedLinkGivesTheSameResults()
+        public void AnEncryptedLinkGivesTheSameResults()
         {
             using (PhoneLink link = new PhoneLink(true))
             {
@@ -360,7 +360,7 @@ namespace BelsaNex.Tests
         }
 
         [Fact]
-        public void Job13_LogLinesLandInTheLogFile()
+        public void LogLinesLandInTheLogFile()
         {
             string log = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MateTrans", "Log", "fileshare.log");
             string mark = Guid.NewGuid().ToString("N");
@@ -383,7 +383,7 @@ namespace BelsaNex.Tests
         }
 
         [Fact]
-        public void Job14_HelpersDoWhatTheirSummariesSay()
+        public void HelpersDoWhatTheirSummariesSay()
         {
             ManualResetEventSlim gate = new ManualResetEventSlim(false);
             CancellationTokenSource cts = new CancellationTokenSource();
