@@ -11,7 +11,7 @@ namespace Phone
 {
     class PhoneFolder
     {
-        public const uint ROOT = 0xFFFFFFFF;
+        public const uint ROOT = CoffeeFileSystem.ROOT_HANDLE;
         public static readonly uint[] CATEGORIES =
         {
             (uint)CoffeeFileCategory.PITCTURE, (uint)CoffeeFileCategory.AUDIO, (uint)CoffeeFileCategory.VIDEO,

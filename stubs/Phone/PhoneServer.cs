@@ -1,5 +1,6 @@
 // Stand-in for the phone app (not the app itself): answers the library's MTP-like protocol on
 // 127.0.0.1, one PC at a time, from a real folder (PhoneFolder), as ../shared/phone-protocol.md says.
+using BelsaNex.Common;
 using BelsaNex.Mtp;
 using BelsaNex.Storage;
 using System;
@@ -17,10 +18,10 @@ namespace Phone
     {
         public const uint MEMORY_STORAGE = 0x00010001;
         public const uint VIRTUAL_STORAGE = 0x00020001;
-        const ushort OK = 0x2001;
-        const ushort INVALID_HANDLE = 0x2009;
-        const ushort INVALID_PARAMETER = 0x201D;
-        const ushort SESSION_ALREADY_OPEN = 0x201E;
+        const ushort OK = (ushort)MtpResponseCode.OK;
+        const ushort INVALID_HANDLE = (ushort)MtpResponseCode.InvalidObjectHandle;
+        const ushort INVALID_PARAMETER = (ushort)MtpResponseCode.InvalidParameter;
+        const ushort SESSION_ALREADY_OPEN = (ushort)MtpResponseCode.SessionAlreadyOpen;
         const ushort TRANSACTION_CANCELLED = 0x201F;
         const int CHUNK = 64 * 1024;
 
@@ -141,7 +142,7 @@ namespace Phone
                 {
                     if (f.Type == (ushort)MtpContatinerType.EVENT)
                     {
-                        mCancel = mCancel || f.Op.Code == 0x4001;
+                        mCancel = mCancel || f.Op.Code == (ushort)MtpEventCode.CANCELTRANSACTION;
                     }
                     else
                     {
@@ -171,7 +172,7 @@ namespace Phone
                     foreach (string path in mFolder.Scan())
                     {
                         MtpEvent e = new MtpEvent();
-                        e.Code = 0x4002;
+                        e.Code = (ushort)MtpEventCode.OBJECTADDED;
                         e.SessionID = mSession;
                         e.TransactionID = MEMORY_STORAGE;
                         e.Parameters[0] = mFolder.HandleOf(path);
@@ -277,7 +278,7 @@ namespace Phone
             string path;
             switch (o.Code)
             {
-                case 0x1002:
+                case (ushort)MtpOperationCode.OPENSESSION:
                     if (mSessionOpen)
                     {
                         Respond(o, SESSION_ALREADY_OPEN, mSession);
@@ -287,15 +288,15 @@ namespace Phone
                     mSessionOpen = true;
                     Respond(o, OK);
                     return;
-                case 0x1003:
+                case (ushort)MtpOperationCode.CLOSESESSION:
                     mSessionOpen = false;
                     Respond(o, OK);
                     return;
-                case 0x1004:
+                case (ushort)MtpOperationCode.GETSTORAGEIDS:
                     SendData(o, new PhoneWriter().U32(2).U32(MEMORY_STORAGE).U32(VIRTUAL_STORAGE).ToArray());
                     Respond(o, OK);
                     return;
-                case 0x1005:
+                case (ushort)MtpOperationCode.GETSTORAGEINFO:
                     if (p[0] != MEMORY_STORAGE && p[0] != VIRTUAL_STORAGE)
                     {
                         Respond(o, INVALID_PARAMETER);
@@ -304,15 +305,15 @@ namespace Phone
                     SendData(o, StorageInfo(p[0] == VIRTUAL_STORAGE));
                     Respond(o, OK);
                     return;
-                case 0x1006:
-                case 0x1007:
+                case (ushort)MtpOperationCode.GETNUMOBJECTS:
+                case (ushort)MtpOperationCode.GETOBJECTHANDLES:
                     children = (p[0] == MEMORY_STORAGE || p[0] == VIRTUAL_STORAGE) ? mFolder.Children(p[0] == VIRTUAL_STORAGE, p[2]) : null;
                     if (children == null)
                     {
                         Respond(o, INVALID_HANDLE);
                         return;
                     }
-                    if (o.Code == 0x1006)
+                    if (o.Code == (ushort)MtpOperationCode.GETNUMOBJECTS)
                     {
                         Respond(o, OK, (uint)children.Count);
                         return;
@@ -322,10 +323,10 @@ namespace Phone
                     SendData(o, w.ToArray());
                     Respond(o, OK);
                     return;
-                case 0x1009:
+                case (ushort)MtpOperationCode.GETOBJECT:
                     SendObjectTo(o);
                     return;
-                case 0x100A:
+                case (ushort)MtpOperationCode.GETTHUMB:
                     path = mFolder.PathOf(p[0]);
                     if (path == null || !File.Exists(path))
                     {
@@ -336,7 +337,7 @@ namespace Phone
                     SendData(o, new PhoneWriter().Bytes(bImage ? File.ReadAllBytes(path) : new byte[0]).ToArray());
                     Respond(o, OK);
                     return;
-                case 0x100B:
+                case (ushort)MtpOperationCode.DELETEOBJECT:
                     path = mFolder.PathOf(p[0]);
                     if (path == null)
                     {
@@ -354,10 +355,10 @@ namespace Phone
                     mFolder.Forget(path);
                     Respond(o, OK);
                     return;
-                case 0x100D:
+                case (ushort)MtpOperationCode.SENDOBJECT:
                     ReceiveObject(o, queue);
                     return;
-                case 0x9805:
+                case (ushort)MtpOperationCode.GETOBJECTPROPLIST:
                     path = mFolder.PathOf(p[0]);
                     if (path == null)
                     {
@@ -367,7 +368,7 @@ namespace Phone
                     SendData(o, Properties(p[0], path));
                     Respond(o, OK);
                     return;
-                case 0x9808:
+                case (ushort)MtpOperationCode.SENDOBJECTPROPLIST:
                     ReceivePropList(o, queue);
                     return;
                 default:
@@ -388,7 +389,7 @@ namespace Phone
                 total = (ulong)drive.TotalSize;
                 free = (ulong)drive.AvailableFreeSpace;
             }
-            return new PhoneWriter().U16((ushort)(bVirtual ? 15 : 3)).U16(2).U16(0).U64(total).U64(free).U32(0xFFFFFFFF)
+            return new PhoneWriter().U16((ushort)(bVirtual ? MtpStorageType.VIRTUAL : MtpStorageType.PRIMARY_FIXED)).U16(2).U16(0).U64(total).U64(free).U32(0xFFFFFFFF)
                 .Str(bVirtual ? "Categories" : "Phone memory").Str(bVirtual ? "categories" : "memory").ToArray();
         }
 
@@ -397,20 +398,20 @@ namespace Phone
             PhoneWriter w = new PhoneWriter();
             bool bFolder = Directory.Exists(path);
             w.U32(bFolder ? 8u : 7u);
-            w.Prop(handle, 0xDC01, 6).U32(MEMORY_STORAGE);
-            w.Prop(handle, 0xDC02, 4).U16((ushort)(bFolder ? 0x3001 : 0x3000));
-            w.Prop(handle, 0xDC04, 8).U64(bFolder ? 0 : (ulong)new FileInfo(path).Length);
-            w.Prop(handle, 0xDC07, 0xFFFF).Str(Path.GetFileName(path));
-            w.Prop(handle, 0xDC0B, 6).U32(mFolder.ParentOf(path));
-            w.Prop(handle, 0xDC09, 0xFFFF).Str(File.GetLastWriteTime(path).ToString("yyyyMMdd HHmmss"));
+            w.Prop(handle, 0xDC01, (ushort)MtpDataType.UINT32).U32(MEMORY_STORAGE);
+            w.Prop(handle, 0xDC02, (ushort)MtpDataType.UINT16).U16((ushort)(bFolder ? MtpObjectFormat.ASSOCIATION : 0x3000));
+            w.Prop(handle, 0xDC04, (ushort)MtpDataType.UINT64).U64(bFolder ? 0 : (ulong)new FileInfo(path).Length);
+            w.Prop(handle, 0xDC07, (ushort)MtpDataType.STR).Str(Path.GetFileName(path));
+            w.Prop(handle, 0xDC0B, (ushort)MtpDataType.UINT32).U32(mFolder.ParentOf(path));
+            w.Prop(handle, 0xDC09, (ushort)MtpDataType.STR).Str(File.GetLastWriteTime(path).ToString(PrimitiveTypeCdec.FORMAT_DATETIME));
             if (bFolder)
             {
-                w.Prop(handle, 0xE001, 6).U32((uint)Directory.GetFiles(path, "*", SearchOption.AllDirectories).Length);
-                w.Prop(handle, 0xE004, 6).U32((uint)Directory.GetFileSystemEntries(path).Length);
+                w.Prop(handle, 0xE001, (ushort)MtpDataType.UINT32).U32((uint)Directory.GetFiles(path, "*", SearchOption.AllDirectories).Length);
+                w.Prop(handle, 0xE004, (ushort)MtpDataType.UINT32).U32((uint)Directory.GetFileSystemEntries(path).Length);
             }
             else
             {
-                w.Prop(handle, 0xE003, 0xFFFF).Str(FileTool.GetMimeTypeByName(Path.GetFileName(path)));
+                w.Prop(handle, 0xE003, (ushort)MtpDataType.STR).Str(FileTool.GetMimeTypeByName(Path.GetFileName(path)));
             }
             return w.ToArray();
         }
@@ -462,7 +463,7 @@ namespace Phone
                 off += used;
                 ushort type = PrimitiveTypeCdec.DecodeUInt16(bs, off, out used);
                 off += used;
-                if (type == 0xFFFF)
+                if (type == (ushort)MtpDataType.STR)
                 {
                     string s = PrimitiveTypeCdec.DecodeString(bs, off, out used);
                     off += used;
@@ -470,7 +471,7 @@ namespace Phone
                 }
                 else
                 {
-                    bFolder = bFolder || (code == 0xDC02 && PrimitiveTypeCdec.DecodeUInt16(bs, off, out used) == 0x3001);
+                    bFolder = bFolder || (code == 0xDC02 && PrimitiveTypeCdec.DecodeUInt16(bs, off, out used) == MtpObjectFormat.ASSOCIATION);
                     off += 2;
                 }
             }
